@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using Microsoft.Win32;
@@ -498,6 +499,31 @@ namespace Licensing2 {
         {
             get { return remainingDays; }
             set { remainingDays = value; }
+        }
+
+        public bool HasExpDays()
+        {
+            return expirationDays > 0;
+        }
+
+        /// <summary>
+        /// The days of ExpirationDays used so far, counted from the licence's issue date; none when
+        /// the licence gives no issue date.
+        /// </summary>
+        public int GetUsedExp()
+        {
+            DateTime issued;
+            return DateTime.TryParse((string)settingsList[LicenseContext.LicenseProvider.IssueDateSetting], CultureInfo.InvariantCulture, DateTimeStyles.None, out issued) ? (DateTime.Now - issued).Days : 0;
+        }
+
+        public bool HasExpDate()
+        {
+            return expirationDate != DateTime.MaxValue;
+        }
+
+        public SortedList GetSortedList()
+        {
+            return settingsList;
         }
     }
 }

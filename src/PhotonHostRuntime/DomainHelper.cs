@@ -72,6 +72,14 @@ namespace PhotonHostRuntime
             LicenseManager.Validate(Type.GetTypeFromHandle(ModuleHandles.ResolveTypeHandle(33554434)));
         }
 
+        /// <summary>
+        /// The COM class of the runtime host, which implements the domain enumeration.
+        /// </summary>
+        [ComImport, Guid("CB2F6723-AB3A-11D2-9C40-00C04FA30A3E")]
+        private class CorRuntimeHost
+        {
+        }
+
         [ComImport, Guid("CB2F6722-AB3A-11D2-9C40-00C04FA30A3E"),
          InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface IAppDomainEnumerator

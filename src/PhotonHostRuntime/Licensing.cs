@@ -587,5 +587,21 @@ namespace PhotonHostRuntime
                 }
             }
         }
+
+        public enum LicensingStatus
+        {
+            Undefined,
+            LicenseOk,
+            TrialExpired,
+            LicenseNotFound,
+            BootstrapLicense
+        }
+
+        public enum CommunicationStatus
+        {
+            Undefined,
+            NotConnected,
+            Connected
+        }
     }
 }

@@ -1,0 +1,6 @@
+namespace ServerModels
+{
+    internal enum ServerStatusCode
+    {
+    }
+}
