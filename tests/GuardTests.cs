@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using LicenseContext;
 using LicenseModels;
+using MetadataResolver;
 using Xunit;
 
 namespace PhotonHostRuntime.Tests
@@ -59,7 +60,7 @@ namespace PhotonHostRuntime.Tests
                 Assert.Equal("100", LicenseProvider.GetLicenseState().GetSortedList()["MaxConnections"]);
                 Assert.False(LicenseProvider.GetLicenseState().GetSortedList().ContainsKey("Signature"));
                 Assert.Equal(text, Encoding.UTF8.GetString(LicenseProvider.GetLicensingInformationPacket()));
-                Assert.Throws<System.ComponentModel.LicenseException>(() => System.ComponentModel.LicenseManager.Validate(typeof(DomainHelper)));
+                Assert.Throws<System.ComponentModel.LicenseException>(() => System.ComponentModel.LicenseManager.Validate(Type.GetTypeFromHandle(ModuleHandles.ResolveTypeHandle(33554434))));
             }
             finally
             {
