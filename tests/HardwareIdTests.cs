@@ -20,9 +20,16 @@ namespace PhotonHostRuntime.Tests
         private static readonly string AppFolder = Path.GetDirectoryName(typeof(LicenseState).Assembly.Location);
         private static readonly string SharedPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + LicenseKeyProvider.RegistryPaths.DataFolder + LicenseKeyProvider.FileName;
 
+        public HardwareIdTests()
+        {
+            // The process's state is made before any test writes the stores.
+            LicenseProvider.GetLicenseState();
+        }
+
         public void Dispose()
         {
-            WriteStores(Record(0, LicenseProvider.GetLicenseState().HardwareID), Record(0, LicenseProvider.GetLicenseState().HardwareID), Record(0, LicenseProvider.GetLicenseState().HardwareID));
+            string record = Record(0, LicenseProvider.GetLicenseState().HardwareID);
+            WriteStores(record, record, record);
         }
 
         [Fact]
