@@ -31,7 +31,7 @@ namespace PhotonHostRuntime
             public int MajorVersion;
             public int MinorVersion;
             public int BuildNumber;
-            public int PlatformId3;
+            public int PlatformId;
             /// <summary>
             /// Fixed inline buffer of 128 characters matching the native layout; with CharSet.Auto
             /// the width of each character follows the platform.
@@ -45,9 +45,9 @@ namespace PhotonHostRuntime
             /// Field order and widths must match the native structure exactly, since the layout is
             /// sequential and unmanaged code writes by offset.
             /// </summary>
-            public ushort SuiteMask2;
-            public byte ProductType2;
-            public byte wReserved;
+            public ushort SuiteMask;
+            public byte ProductType;
+            public byte Reserved;
         }
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace PhotonHostRuntime
             public int MajorVersion;
             public int MinorVersion;
             public int BuildNumber;
-            public int PlatformId2;
+            public int PlatformId;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
             // Maintenance string for PSS usage
             public string CsdVersion;
@@ -95,7 +95,7 @@ namespace PhotonHostRuntime
             /// Simplify it to just two word (ushort) fields wProcessorArchitecture and wReserved.
             /// </summary>
             internal OemIdUnion ProcessorInfo;
-            public readonly uint dwPageSize;
+            public readonly uint PageSize;
             public readonly IntPtr MinimumApplicationAddress;
             public readonly IntPtr MaximumApplicationAddress;
             public readonly IntPtr ActiveProcessorMask;
@@ -122,7 +122,7 @@ namespace PhotonHostRuntime
             /// Processor architecture
             /// </summary>
             [FieldOffset(0)]
-            internal readonly ushort ProcessorArchitecture2;
+            internal readonly ushort ProcessorArchitecture;
             /// <summary>
             /// Reserved value
             /// </summary>
@@ -190,23 +190,23 @@ namespace PhotonHostRuntime
                 //
                 // Get OS version information and platform
                 //
-                OsVersionInfoEx vsninf = new OsVersionInfoEx();
+                OsVersionInfoEx versionInfo = new OsVersionInfoEx();
                 // When GetVersionEx returns false, OSVersion and SPVersion stay null and
                 // PlatformId, ProductType and SuiteMask stay zero, yet the method still returns
                 // true.
-                if (GetVersionEx(vsninf))
+                if (GetVersionEx(versionInfo))
                 {
                     // Version with three parts gives "major.minor.build", e.g. 6, 1 and 7601
                     // become "6.1.7601". The Version constructor throws on negative numbers, which
                     // the catch below turns into a false result.
-                    systemInfo.OSVersion = new Version(vsninf.MajorVersion, vsninf.MinorVersion, vsninf.BuildNumber).ToString();
+                    systemInfo.OSVersion = new Version(versionInfo.MajorVersion, versionInfo.MinorVersion, versionInfo.BuildNumber).ToString();
                     // The service pack is formatted as "major.minor" only, so service pack 2 with
                     // minor 0 becomes "2.0". Both fields are short, so a negative value would make
                     // the Version constructor throw and the whole call return false.
-                    systemInfo.SPVersion = new Version(vsninf.ServicePackMajor, vsninf.ServicePackMinor).ToString();
-                    systemInfo.PlatformId = vsninf.PlatformId3;
-                    systemInfo.ProductType = vsninf.ProductType2;
-                    systemInfo.SuiteMask = vsninf.SuiteMask2;
+                    systemInfo.SPVersion = new Version(versionInfo.ServicePackMajor, versionInfo.ServicePackMinor).ToString();
+                    systemInfo.PlatformId = versionInfo.PlatformId;
+                    systemInfo.ProductType = versionInfo.ProductType;
+                    systemInfo.SuiteMask = versionInfo.SuiteMask;
                 }
 
                 //
@@ -217,7 +217,7 @@ namespace PhotonHostRuntime
                 // filled.
                 GetSystemInfo(ref si);
                 // Only the low word of the union is read; the reserved upper word is ignored.
-                systemInfo.ProcessorArchitecture = si.ProcessorInfo.ProcessorArchitecture2;
+                systemInfo.ProcessorArchitecture = si.ProcessorInfo.ProcessorArchitecture;
             }
             catch (Exception)
             {
