@@ -18,7 +18,7 @@ namespace PhotonHostRuntime
             get
             {
                 var list = new List<AppDomain>();
-                IAppDomainEnumerator appDomainEnumerator = (IAppDomainEnumerator)(object)new CorRuntimeHost();
+                IAppDomainEnumerator appDomainEnumerator = (IAppDomainEnumerator)new CorRuntimeHost();
                 try
                 {
                     IntPtr enumPtr = IntPtr.Zero;
@@ -99,9 +99,9 @@ namespace PhotonHostRuntime
             void ReservedMethod9();
             void ReservedMethod10();
             void ReservedMethod11();
-            void StartDomainEnumeration(out IntPtr p0);
-            void NextDomain(IntPtr p0, [MarshalAs(UnmanagedType.IUnknown)] ref object p1);
-            void CloseDomainEnumeration(IntPtr p0);
+            void StartDomainEnumeration(out IntPtr enumHandle);
+            void NextDomain(IntPtr enumHandle, [MarshalAs(UnmanagedType.IUnknown)] ref object appDomain);
+            void CloseDomainEnumeration(IntPtr enumHandle);
             void ReservedMethod12();
             void ReservedMethod13();
             void ReservedMethod14();
