@@ -29,7 +29,7 @@ namespace PhotonHostRuntime
         private static readonly string[] DEFAULT_LICENSE_SERVERS;
         private static string machineInformation;
         private static int bootServerIndex;
-        private static int mssAlive;
+        private static int bootstrapDownloadRunning;
         private static int currentServerIndex;
         private static ILogToUnmanagedLog unmanagedLog;
         private static CommunicationStatus communicationStatus;
@@ -66,7 +66,7 @@ namespace PhotonHostRuntime
             currentServerIndex = 0;
 
             communicationStatus = CommunicationStatus.Undefined;
-            license = Licensing.LicensingStatus.Undefined;
+            license = LicensingStatus.Undefined;
             serverLicenseStatus = null;
 
             lastLicenseCommunicationFailure = DateTime.MinValue;
@@ -244,8 +244,8 @@ namespace PhotonHostRuntime
 
         static byte[] GenerateLicensingPacket()
         {
-            string licensepacket = GenerateFingerPrint(true, false, true, true, true, false);
-            byte[] fingerprint = Encoding.ASCII.GetBytes(licensepacket);
+            string fingerprintText = GenerateFingerPrint(true, false, true, true, true, false);
+            byte[] fingerprint = Encoding.ASCII.GetBytes(fingerprintText);
 
             byte[] licensing_info = LicenseProvider.GetLicensingInformationPacket();
 
@@ -350,8 +350,8 @@ namespace PhotonHostRuntime
 
         void DownloadLicensingInformationAsync()
         {
-            int licensingCount = Interlocked.CompareExchange(ref mssAlive, 1, 0);
-            if (licensingCount > 0)
+            int downloadWasRunning = Interlocked.CompareExchange(ref bootstrapDownloadRunning, 1, 0);
+            if (downloadWasRunning > 0)
             {
                 return;
             }
@@ -374,7 +374,7 @@ namespace PhotonHostRuntime
                 bootServerIndex++;
                 if (bootServerIndex < LICENSE_SERVERS_BOOTSTRAP.Length)
                 {
-                    mssAlive = 0;
+                    bootstrapDownloadRunning = 0;
                     DownloadLicensingInformationAsync();
                 }
             }
@@ -414,10 +414,8 @@ namespace PhotonHostRuntime
                 lic_queryst = ex.Message;
                 return true;
             }
-            int i = 0;
             foreach (AppDomain domain in domains)
             {
-                i++;
                 try
                 {
                     int id = domain.Id;
@@ -463,7 +461,7 @@ namespace PhotonHostRuntime
             }
             string url;
             int playercount;
-            string playerspeak;
+            string sdkVersion;
             string querystr;
             try
             {
@@ -472,9 +470,9 @@ namespace PhotonHostRuntime
                 {
                     playercount = 0;
                     int lic_errorcode = 0;
-                    if (GetPlayerCounts(out playercount, out playerspeak, out querystr, out lic_errorcode))
+                    if (GetPlayerCounts(out playercount, out sdkVersion, out querystr, out lic_errorcode))
                     {
-                        url = url + string.Format(LicenseHelpers.GetString(2260), HttpUtility.UrlEncode(assemblyVersion.ToString()), HttpUtility.UrlEncode(playerspeak), playercount, HttpUtility.UrlEncode(querystr), lic_errorcode);
+                        url = url + string.Format(LicenseHelpers.GetString(2260), HttpUtility.UrlEncode(assemblyVersion.ToString()), HttpUtility.UrlEncode(sdkVersion), playercount, HttpUtility.UrlEncode(querystr), lic_errorcode);
                     }
                 }
                 catch (Exception ex)
