@@ -249,7 +249,7 @@ namespace Licensing2 {
                     try {
                         // The assembly location must be non-empty and exist as a file, because its
                         // directory decides where the application-folder copy is read.
-                        string location = LicenseHelpers.GetAssemblyLocation(GetType().Assembly).ToString();
+                        string location = LicenseHelpers.GetAssemblyLocation(GetType().Assembly);
                         if (location.Length > 0 && File.Exists(location)) {
                             var fromAppFolder = new LicenseKeyProvider.LicenseRecord();
                             fromAppFolder.Load(LicenseKeyProvider.ReadFromDirectory(Path.GetDirectoryName(location), LicenseKeyProvider.FileName), LicenseKeyProvider.CipherKey, LicenseKeyProvider.CipherSalt);
@@ -292,7 +292,7 @@ namespace Licensing2 {
         /// wrapped separately, so one failing store does not stop the others, and no error reaches
         /// the caller.
         /// </summary>
-        public void SaveHardwareId(string e)
+        public void SaveHardwareId(string hardwareId)
         {
             if (!LicenseHelpers.IsFeatureEnabled(108))
             {
@@ -331,7 +331,7 @@ namespace Licensing2 {
 
                     try
                     {
-                        string location = LicenseHelpers.GetAssemblyLocation(GetType().Assembly).ToString();
+                        string location = LicenseHelpers.GetAssemblyLocation(GetType().Assembly);
                         if (location.Length > 0 && File.Exists(location))
                         {
                             var fromAppFolder = new LicenseKeyProvider.LicenseRecord();
@@ -369,7 +369,7 @@ namespace Licensing2 {
                     }
                     // The revision is not changed here. All three copies receive the same
                     // serialized record.
-                    record.HardwareId = e;
+                    record.HardwareId = hardwareId;
 
                     try
                     {
@@ -382,10 +382,8 @@ namespace Licensing2 {
                         // first open is read-only and cannot take SetValue.
                         if (key == null)
                         {
-                            root = LicenseKeyProvider.UseLocalMachine() ? Registry.LocalMachine : Registry.CurrentUser;
                             key = root.CreateSubKey(keyPath);
                         }
-                        root = LicenseKeyProvider.UseLocalMachine() ? Registry.LocalMachine : Registry.CurrentUser;
                         key = root.OpenSubKey(keyPath, true);
                         if (key != null)
                         {
@@ -399,7 +397,7 @@ namespace Licensing2 {
 
                     try
                     {
-                        string location = LicenseHelpers.GetAssemblyLocation(GetType().Assembly).ToString();
+                        string location = LicenseHelpers.GetAssemblyLocation(GetType().Assembly);
                         // The application-folder copy is written only when the assembly location
                         // resolves to an existing file. Otherwise that copy is left as it was.
                         if (location.Length > 0 && File.Exists(location))
